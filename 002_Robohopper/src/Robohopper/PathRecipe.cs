@@ -1,0 +1,19 @@
+using System;
+using System.IO;
+
+namespace Robohopper
+{
+    // P1b (§39.3): ricetta canonica Mac = $HOME/Library/Application Support/<Brand>, owner-agnostica.
+    internal static class PathRecipe
+    {
+        internal static string MacCanonicalRoot(string brand)
+        {
+            // Throws rather than return a relative path when no home directory can be found.
+            var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            if (string.IsNullOrEmpty(home)) home = Environment.GetEnvironmentVariable("HOME");
+            if (string.IsNullOrEmpty(home))
+                throw new InvalidOperationException("HOME non risolvibile: guardia §39.3 (fail-loud, mai path relativo).");
+            return Path.Combine(home, "Library", "Application Support", brand);
+        }
+    }
+}
