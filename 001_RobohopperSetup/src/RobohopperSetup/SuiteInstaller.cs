@@ -259,9 +259,7 @@ namespace RobohopperSetup
                     "Rhino 8", "System", "Yak.exe");
                 if (!File.Exists(yak)) { Log("Yak.exe non trovato: " + yak); return; }
                 // Launched without a shell or window; stdout is not captured.
-                var psi = new ProcessStartInfo(yak) { UseShellExecute = false, CreateNoWindow = true };
-                psi.ArgumentList.Add("install");
-                psi.ArgumentList.Add(pkg);
+                var psi = new ProcessStartInfo(yak, "install " + pkg) { UseShellExecute = false, CreateNoWindow = true };
                 // Waits at most 120 s; after that install continues without knowing how Yak ended.
                 using (var p = Process.Start(psi)) p.WaitForExit(120000);
             }

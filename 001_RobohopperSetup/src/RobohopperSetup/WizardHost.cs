@@ -195,7 +195,7 @@ namespace RobohopperSetup
         }
 
         /// <summary>Esegue l'azione sull'UI thread del wizard.</summary>
-        public T OnUi<T>(Func<T> f) => (_form != null && _form.InvokeRequired) ? _form.Invoke(f) : f();
+        public T OnUi<T>(Func<T> f) => (_form != null && _form.InvokeRequired) ? (T)_form.Invoke(f) : f();
         public void OnUi(Action a) { if (_form != null && _form.InvokeRequired) _form.Invoke(a); else a(); }
 
         public void CloseForm() => OnUi(() => { try { _form?.Close(); } catch { } });
