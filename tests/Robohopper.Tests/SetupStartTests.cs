@@ -13,10 +13,12 @@ namespace Robohopper.Tests
         {
             var home = Repo.NewHome();
             var host = new RhinoProcess(home, Path.Combine(home, "sandbox"), false, Setup);
-            bool shown = Repo.WaitFor(() => host.Log.Contains("wizard: mostro finestra"));
+            // No provider anywhere: the placeholder shows, then keeps the failure text.
+            bool failed = Repo.WaitFor(() => host.Log.Contains("cefhost: .rhp non risolto dopo install."));
             host.Exit();
-            Assert.True(shown, host.Log);
+            Assert.True(failed, host.Log);
             Assert.Contains("marker ABSENT -> show wizard (primo idle).", host.Log);
+            Assert.Contains("wizard: mostro finestra", host.Log);
         }
 
         [Fact]

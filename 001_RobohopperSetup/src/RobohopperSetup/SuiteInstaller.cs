@@ -239,9 +239,7 @@ namespace RobohopperSetup
         {
             if (!Directory.Exists(pkgRoot)) return null;
             var subs = Directory.GetDirectories(pkgRoot);
-            // Ordinal string sort, not numeric: a folder "10.0.0" sorts before "9.0.0", so the
-            // reversed order puts "9.0.0" first.
-            Array.Sort(subs); Array.Reverse(subs); // highest version folder first
+            Array.Sort(subs, (a, b) => FolderVersion(b).CompareTo(FolderVersion(a))); // highest version folder first
             foreach (var s in subs)
             {
                 var cand = Path.Combine(s, rhpFileName);
@@ -250,6 +248,10 @@ namespace RobohopperSetup
             var legacy = Path.Combine(pkgRoot, rhpFileName);
             return File.Exists(legacy) ? legacy : null;
         }
+
+        // Nome della cartella di versione -> Version; un nome non numerico conta come 0.0.
+        internal static Version FolderVersion(string dir)
+            => Version.TryParse(Path.GetFileName(dir), out var v) ? v : new Version(0, 0);
 
         static void RunYakInstall(string pkg)
         {

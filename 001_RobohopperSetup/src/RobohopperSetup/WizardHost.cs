@@ -303,16 +303,13 @@ namespace RobohopperSetup
             catch (Exception ex) { SuiteInstaller.Log("cefhost load EX: " + ex); return null; }
         }
 
-        /// <summary>rhp nella cartella di versione più recente (per nome), altrimenti root legacy se esiste.</summary>
+        /// <summary>rhp nella cartella di versione più recente, altrimenti root legacy se esiste.</summary>
         static string ResolveCefHostRhp(string pkgRoot)
         {
             if (!Directory.Exists(pkgRoot)) return null;
             string[] dirs = Directory.GetDirectories(pkgRoot);
-            // Sort then Reverse gives descending string order of the folder names, so the
-            // last-named version folder is tried first. The order is by string, not by numeric
-            // version.
-            Array.Sort(dirs);
-            Array.Reverse(dirs);
+            // Highest version folder first.
+            Array.Sort(dirs, (a, b) => SuiteInstaller.FolderVersion(b).CompareTo(SuiteInstaller.FolderVersion(a)));
             foreach (string d in dirs)
             {
                 string r = Path.Combine(d, "VeldetixCefHost.rhp");
