@@ -192,8 +192,6 @@ namespace Grasshopper.Kernel
             foreach (var p in AllParams()) p.Sources.RemoveAll(s => gone.Contains(s));
         }
 
-        public IGH_DocumentObject FindObject(Guid id) => Objects.FirstOrDefault(o => o.InstanceGuid == id);
-
         /// <summary>Every parameter in the document: floating ones and those of components.</summary>
         public IEnumerable<IGH_Param> AllParams()
         {
@@ -221,7 +219,6 @@ namespace Grasshopper.Kernel.Undo
         public GH_UndoRecord(string name) { Name = name; }
 
         public string Name { get; }
-        public int ActionCount => _actions.Count;
 
         public void AddAction(IGH_UndoAction action) => _actions.Add(action);
 

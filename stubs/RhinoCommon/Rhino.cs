@@ -89,8 +89,6 @@ namespace Rhino.PlugIns
 
         public virtual PlugInLoadTime LoadTime => PlugInLoadTime.WhenNeeded;
 
-        public Guid Id { get; private set; }
-
         protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;
 
         /// <summary>
@@ -114,7 +112,6 @@ namespace Rhino.PlugIns
                 var plugInType = types.FirstOrDefault(t => typeof(PlugIn).IsAssignableFrom(t));
                 if (plugInType == null) return LoadPlugInResult.ErrorUnknown;
                 var plugIn = (PlugIn)Activator.CreateInstance(plugInType);
-                plugIn.Id = id;
                 lock (_loaded) _loaded[asm] = plugIn;
                 foreach (var t in types.Where(t => typeof(Commands.Command).IsAssignableFrom(t)))
                     Commands.Command.Register((Commands.Command)Activator.CreateInstance(t));
