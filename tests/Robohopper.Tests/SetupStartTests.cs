@@ -16,7 +16,7 @@ namespace Robohopper.Tests
             // No provider anywhere: the placeholder shows, then keeps the failure text.
             bool failed = Repo.WaitFor(() => host.Log.Contains("cefhost: .rhp non risolto dopo install."));
             host.Exit();
-            Assert.True(failed, host.Log);
+            Assert.True(failed, host.Log + string.Join("\n", host.Output));
             Assert.Contains("marker ABSENT -> show wizard (primo idle).", host.Log);
             Assert.Contains("wizard: mostro finestra", host.Log);
         }

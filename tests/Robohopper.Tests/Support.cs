@@ -61,7 +61,7 @@ namespace Robohopper.Tests
             Home = home;
             var psi = new ProcessStartInfo("mono", "\"" + Repo.Build("Rhino/Rhino.exe") + "\" \"" + string.Join("\" \"", plugins) + "\"")
             {
-                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             };
             psi.EnvironmentVariables["HOME"] = home;
             psi.EnvironmentVariables["TMPDIR"] = Path.Combine(home, "tmp");
@@ -72,7 +72,9 @@ namespace Robohopper.Tests
             if (stubsOnPath) psi.EnvironmentVariables["PATH"] = Path.Combine(Repo.Root, "stubs", "bin") + ":" + psi.EnvironmentVariables["PATH"];
             _p = Process.Start(psi);
             _p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (Output) Output.Add(e.Data); };
+            _p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (Output) Output.Add(e.Data); };
             _p.BeginOutputReadLine();
+            _p.BeginErrorReadLine();
         }
 
         public string Log

@@ -67,7 +67,7 @@ namespace Robohopper.Tests
             bool attached = Repo.WaitFor(() => host.Log.Contains("wizard: browser innestato"));
             host.Exit();
 
-            Assert.True(attached, host.Log);
+            Assert.True(attached, host.Log + string.Join("\n", host.Output));
             Assert.Contains("factory2 assente -> shell subito", host.Log);
             Assert.Contains("rc=Success", host.Log);
             Assert.Contains("rhp=" + Path.Combine(store, "10.0.0", "VeldetixCefHost.rhp"), host.Log);
