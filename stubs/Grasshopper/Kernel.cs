@@ -193,7 +193,7 @@ namespace Grasshopper.Kernel
         }
 
         /// <summary>Every parameter in the document: floating ones and those of components.</summary>
-        public IEnumerable<IGH_Param> AllParams()
+        IEnumerable<IGH_Param> AllParams()
         {
             foreach (var o in Objects)
             {

@@ -33,7 +33,8 @@ namespace Robohopper.Tests
         static string Log => File.ReadAllText(Path.Combine(Path.GetTempPath(), "robohopper-setup.log"));
         static string Sandbox => Environment.GetEnvironmentVariable("ROBOHOPPER_SETUP_SANDBOX");
         static string Store(params string[] rel) => Gh.AppData("McNeel", "Rhinoceros", "packages", "8.0", Path.Combine(rel));
-        static string Suppress(string name) => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Veldetix", "wizard-suppress", name);
+        static string SuppressDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Veldetix", "wizard-suppress");
+        static string Suppress(string name) => Path.Combine(SuppressDir, name);
 
         [Fact]
         public void Welcome_OpensOneWizardWithThePageAttached()
@@ -105,10 +106,10 @@ namespace Robohopper.Tests
                 Assert.Equal(cwd, File.ReadAllText(Suppress("robota")));
                 Assert.Contains("rhp=" + Store("robino", "10.0.0", "Robino.rhp"), Log);
 
-                var before = Directory.GetFileSystemEntries(Path.GetDirectoryName(Suppress("x"))).Length;
+                var before = Directory.GetFileSystemEntries(SuppressDir).Length;
                 bridge.SuiteInstall("nope");
                 Assert.Contains("suiteInstall: id sconosciuto 'nope' -> skip", Log);
-                Assert.Equal(before, Directory.GetFileSystemEntries(Path.GetDirectoryName(Suppress("x"))).Length);
+                Assert.Equal(before, Directory.GetFileSystemEntries(SuppressDir).Length);
             }
             finally { Directory.Delete(Store("robino"), true); Close(); }
         }
