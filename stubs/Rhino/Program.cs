@@ -19,7 +19,7 @@ namespace RhinoHost
             AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
                 AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == new System.Reflection.AssemblyName(e.Name).Name);
 
-            var main = new Form { Text = "Rhino", Width = 640, Height = 400 };
+            var main = new Form { Text = "Rhino", Width = 1024, Height = 768 };
             var output = new TextBox { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, Text = "Rhino stand-in: type commands on standard input." };
             main.Controls.Add(output);
             RhinoApp.SetMainWindowHandle(main.Handle);
