@@ -32,7 +32,7 @@ namespace Robohopper.Tests
         {
             int before = Count(RebuildLog, "timer tick");
             Ui.Run(() => CatalogService.EnsureFresh());
-            Assert.True(Repo.WaitFor(() => Count(RebuildLog, "timer tick") > before && (RebuildLog.EndsWith("fresh: skip\n") || RebuildLog.EndsWith("rebuild done\n"))));
+            Assert.True(Repo.WaitFor(() => Count(RebuildLog, "timer tick") > before && (RebuildLog.EndsWith("fresh: skip\n") || RebuildLog.EndsWith("rebuild done\n"))), RebuildLog);
             return RebuildLog.EndsWith("rebuild done\n");
         }
 

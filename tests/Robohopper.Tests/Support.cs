@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using Grasshopper;
@@ -159,8 +159,19 @@ namespace Robohopper.Tests
         public static JObject Post(string json)
         {
             var unused = Doc;
-            using (var wc = new WebClient { Proxy = null, Encoding = System.Text.Encoding.UTF8 })
-                return JObject.Parse(wc.UploadString(GH_CSharpBridge.CSharpBridgeComponent.Prefix, json));
+            // A plain HTTP/1.0 socket: WebClient leaves idle timers pending, and when the runner
+            // unloads the tests Mono can abort its timer thread mid-sort and hang the exit.
+            var uri = new Uri(GH_CSharpBridge.CSharpBridgeComponent.Prefix);
+            var body = System.Text.Encoding.UTF8.GetBytes(json);
+            using (var tcp = new TcpClient(uri.Host, uri.Port))
+            using (var s = tcp.GetStream())
+            {
+                var head = System.Text.Encoding.ASCII.GetBytes("POST " + uri.AbsolutePath + " HTTP/1.0\r\nHost: " + uri.Authority + "\r\nContent-Length: " + body.Length + "\r\n\r\n");
+                s.Write(head, 0, head.Length);
+                s.Write(body, 0, body.Length);
+                var reply = new StreamReader(s, System.Text.Encoding.UTF8).ReadToEnd();
+                return JObject.Parse(reply.Substring(reply.IndexOf("\r\n\r\n") + 4));
+            }
         }
     }
 
