@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -41,6 +42,15 @@ namespace Robohopper.Tests
         {
             try
             {
+                // A provider that yields no control opens nothing, and the next command starts afresh.
+                Assert.True(_loaded.Value);
+                const string slot = "Veldetix.Suite.CefBrowserFactory2";
+                var factory = AppDomain.CurrentDomain.GetData(slot);
+                AppDomain.CurrentDomain.SetData(slot, new Func<string, object, string, IDictionary<string, object>, Control>((u, b, n, o) => null));
+                try { Assert.True(Ui.Run(() => RhinoApp.RunScript("RobohopperWelcome", false))); }
+                finally { AppDomain.CurrentDomain.SetData(slot, factory); }
+                Assert.Null(Ui.Run(() => WizardForm()));
+
                 var bridge = Open();
                 var browser = Browser;
                 Assert.NotNull(bridge);

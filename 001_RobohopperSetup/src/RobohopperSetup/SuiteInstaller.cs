@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Text.RegularExpressions;
@@ -38,8 +39,9 @@ namespace RobohopperSetup
                 string cwd = ReadCwdFromMarker(marker);
                 Log("marker PRESENT -> CONSUMO one-shot (S18). cwd='" + cwd + "'");
                 // The marker is the only path that runs the full headless install, including the
-                // cwd skill mirror and the Yak .gha dedup.
-                RunHeadlessInstall(cwd);
+                // cwd skill mirror and the Yak .gha dedup. A failure is logged and the marker is still
+                // consumed; the version gate redeposits at the next start.
+                try { RunHeadlessInstall(cwd); } catch (Exception ex) { Log("install headless EX (soft): " + ex.Message); }
                 // Written before the marker is deleted, so a later start that finds no marker goes
                 // to the version gate and not to the wizard.
                 MarkOnboarded("marker");
@@ -362,7 +364,7 @@ namespace RobohopperSetup
                     .Version.ToString(3);
                 // The stamp must be written before the mirrors below copy the staging tree,
                 // otherwise context-plugins and Libraries\skills would carry no payload.json.
-                string gen = $"{{\"app\":\"{App}\",\"version\":\"{ver}\",\"generated\":\"{DateTime.UtcNow:yyyy-MM-ddTHH:mm:ssZ}\"}}";
+                string gen = $"{{\"app\":\"{App}\",\"version\":\"{ver}\",\"generated\":\"{DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)}\"}}";
                 int n = 0;
                 foreach (var sk in SkillNames)
                 {
@@ -508,7 +510,7 @@ namespace RobohopperSetup
         // altrimenti in LocalRobohopperDir. Una volta scritto: niente wizard automatico.
         public static void MarkOnboarded(string by)
         {
-            string flag = "{\"onboarded\":true,\"by\":\"" + by + "\",\"at\":\"" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") + "\"}";
+            string flag = "{\"onboarded\":true,\"by\":\"" + by + "\",\"at\":\"" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture) + "\"}";
             try
             {
                 string pkg = YakRobohopperDir();

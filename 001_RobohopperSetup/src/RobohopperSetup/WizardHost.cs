@@ -57,7 +57,7 @@ namespace RobohopperSetup
             if (f2 != null)
             {
                 CreateForm();
-                if (!AttachBrowser(f2)) return;
+                if (!AttachBrowser(f2)) { _form.Dispose(); return; }
                 ShowForm();
                 return;
             }
@@ -166,7 +166,7 @@ namespace RobohopperSetup
                 SuiteInstaller.Log("wizard: factory2 nulla/guasta. Fallback nativo.");
                 try { RhinoApp.WriteLine("Robohopper: motore UI non utilizzabile in questa sessione."); } catch { }
                 // FailShell only changes the placeholder text. On the direct path no placeholder
-                // exists, and ShowInternal returns before ShowForm, so no window appears.
+                // exists: ShowInternal disposes the unshown form, so the next command starts afresh.
                 FailShell("UI engine not usable in this session.\nRun the Robohopper command to retry.");
                 return false;
             }

@@ -28,7 +28,7 @@ namespace GH_CSharpBridge
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                          "Robohopper", "bridge.log");
 
-        private static void Log(string msg)
+        internal static void Log(string msg)
         {
             try
             {

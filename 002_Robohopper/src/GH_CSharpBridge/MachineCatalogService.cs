@@ -7,6 +7,7 @@
 //   - NON auto-spawna, fail-soft totale.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -174,7 +175,7 @@ namespace GH_CSharpBridge
         }
 
         private static string NowIso() =>
-            DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
 
         // Temp accanto al file + File.Move: il file finale non resta mai scritto a meta'.
         private static void AtomicWrite(string path, string content)

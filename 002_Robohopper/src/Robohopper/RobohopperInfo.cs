@@ -12,12 +12,14 @@ namespace Robohopper
             get
             {
                 // The resource name must match the embedded icon. When it is absent, a null icon
-                // is returned instead of an exception.
+                // is returned instead of an exception. The bitmap is copied, so it outlives the
+                // stream closed here.
                 using (var stream = System.Reflection.Assembly
                     .GetExecutingAssembly()
                     .GetManifestResourceStream("Robohopper.icon24"))
                 {
-                    return stream != null ? new System.Drawing.Bitmap(stream) : null;
+                    if (stream == null) return null;
+                    using (var img = new System.Drawing.Bitmap(stream)) return new System.Drawing.Bitmap(img);
                 }
             }
         }

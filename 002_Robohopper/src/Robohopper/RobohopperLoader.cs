@@ -1,3 +1,4 @@
+using System;
 using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.GUI.Canvas;
@@ -21,8 +22,8 @@ namespace Robohopper
 
         private void OnCanvasCreated(GH_Canvas canvas)
         {
-            // The _started flag together with the unsubscribe keeps startup to a single run even
-            // if several canvases are created.
+            // The _started flag together with the unsubscribe keeps startup to a single successful
+            // run even if several canvases are created.
             if (_started) return;
             _started = true;
             try { Grasshopper.Instances.CanvasCreated -= OnCanvasCreated; } catch { }
@@ -31,7 +32,13 @@ namespace Robohopper
                 _csharpBridge = new GH_CSharpBridge.CSharpBridgeComponent();
                 _csharpBridge.StartStandalone();
             } 
-            catch { }
+            catch (Exception ex)
+            {
+                // A failed start is logged and left to the next canvas.
+                GH_CSharpBridge.CSharpBridgeComponent.Log("bridge start EX: " + ex.Message);
+                _started = false;
+                try { Grasshopper.Instances.CanvasCreated += OnCanvasCreated; } catch { }
+            }
             // ComponentServer e gia popolato a questo punto (Grasshopper ha completato il load).
             try { CatalogService.EnsureFresh(); } catch { }
         }
