@@ -1,4 +1,4 @@
-// MACCHINA-CARATTERIZZAZIONE (S29): specchio GENERATO dei componenti installati
+// MACCHINA-CARATTERIZZAZIONE: specchio GENERATO dei componenti installati
 // sulla macchina, esposto come contesto ROBOCHAT. Il bridge enumera i proxy di
 // Grasshopper (nativi + plugin terzi), calcola un'impronta ("censimento" leggero
 // sempre attivo) e, al primo avvio (catalogo assente), pubblica TSV + skill
@@ -388,7 +388,7 @@ namespace GH_CSharpBridge
                 {
                     // PRIMO AVVIO: la macchina non ha ancora generato il suo
                     // specchio -> print automatico in silenzio.
-                    Dbg("OnGhLoad: catalogo assente -> primo print automatico (S29)");
+                    Dbg("OnGhLoad: catalogo assente -> primo print automatico");
                     Publish(rows);
                 }
                 else

@@ -3,7 +3,7 @@ using System.IO;
 
 namespace Robohopper
 {
-    // P1b (§39.3): ricetta canonica Mac = $HOME/Library/Application Support/<Brand>, owner-agnostica.
+    // Ricetta canonica Mac = $HOME/Library/Application Support/<Brand>, owner-agnostica.
     internal static class PathRecipe
     {
         internal static string MacCanonicalRoot(string brand)
@@ -12,7 +12,7 @@ namespace Robohopper
             var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             if (string.IsNullOrEmpty(home)) home = Environment.GetEnvironmentVariable("HOME");
             if (string.IsNullOrEmpty(home))
-                throw new InvalidOperationException("HOME non risolvibile: guardia §39.3 (fail-loud, mai path relativo).");
+                throw new InvalidOperationException("HOME non risolvibile (fail-loud, mai path relativo).");
             return Path.Combine(home, "Library", "Application Support", brand);
         }
     }

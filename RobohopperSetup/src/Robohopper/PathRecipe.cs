@@ -14,7 +14,7 @@ namespace Robohopper
             if (string.IsNullOrEmpty(home))
                 home = Environment.GetEnvironmentVariable("HOME");
             if (string.IsNullOrEmpty(home))
-                throw new InvalidOperationException("HOME non risolvibile: guardia §39.3 (fail-loud, mai path relativo).");
+                throw new InvalidOperationException("HOME non risolvibile (fail-loud, mai path relativo).");
             return Path.Combine(home, "Library", "Application Support", brand);
         }
     }

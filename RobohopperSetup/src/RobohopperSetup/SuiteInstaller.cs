@@ -37,7 +37,7 @@ namespace RobohopperSetup
             if (File.Exists(marker))
             {
                 string cwd = ReadCwdFromMarker(marker);
-                Log("marker PRESENT -> CONSUMO one-shot (S18). cwd='" + cwd + "'");
+                Log("marker PRESENT -> CONSUMO one-shot. cwd='" + cwd + "'");
                 // The marker is the only path that runs the full headless install, including the
                 // cwd skill mirror and the Yak .gha dedup. A failure is logged and the marker is still
                 // consumed; the version gate redeposits at the next start.
@@ -371,7 +371,7 @@ namespace RobohopperSetup
                     string sd = Path.Combine(payload, "skills", sk);
                     if (Directory.Exists(sd)) { File.WriteAllText(Path.Combine(sd, "payload.json"), gen); n++; }
                 }
-                Log("   payload.json v" + ver + " stampato su " + n + " skill (S17 Q2).");
+                Log("   payload.json v" + ver + " stampato su " + n + " skill.");
             }
             catch (Exception ex) { Log("   payload.json soft-fail: " + ex.Message); }
 
