@@ -253,14 +253,14 @@ namespace GH_CSharpBridge
                 // Each hunk starts up to two context lines before the first change.
                 int start = Math.Max(0, k0 - 2);
                 // extend hunk until a run of >4 unchanged lines
-                int end = k0, fastForward = k0;
+                int end = k0, lastChange = k0;
                 // A hunk keeps extending while the gap since the last change is at most 4
                 // operations. A longer unchanged run closes it.
-                for (; end < ops.Count && end - fastForward <= 4; end++)
-                    if (ops[end].op != ' ') fastForward = end;
+                for (; end < ops.Count && end - lastChange <= 4; end++)
+                    if (ops[end].op != ' ') lastChange = end;
                 // The hunk ends two context lines after its last change, capped at the end of the
                 // list.
-                end = Math.Min(ops.Count, fastForward + 2 + 1);
+                end = Math.Min(ops.Count, lastChange + 2 + 1);
                 // Headers are 1-based. For an op past the end of one side, ai or bi equals that
                 // side's length.
                 int aStart = ops[start].ai + 1, bStart = ops[start].bi + 1, aLen = 0, bLen = 0;

@@ -364,29 +364,29 @@ namespace RobohopperSetup
                     .Version.ToString(3);
                 // The stamp must be written before the mirrors below copy the staging tree,
                 // otherwise context-plugins and Libraries\skills would carry no payload.json.
-                string gen = $"{{\"app\":\"{App}\",\"version\":\"{ver}\",\"generated\":\"{DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)}\"}}";
+                string stamp = $"{{\"app\":\"{App}\",\"version\":\"{ver}\",\"generated\":\"{DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)}\"}}";
                 int n = 0;
                 foreach (var sk in SkillNames)
                 {
                     string sd = Path.Combine(payload, "skills", sk);
-                    if (Directory.Exists(sd)) { File.WriteAllText(Path.Combine(sd, "payload.json"), gen); n++; }
+                    if (Directory.Exists(sd)) { File.WriteAllText(Path.Combine(sd, "payload.json"), stamp); n++; }
                 }
                 Log("   payload.json v" + ver + " stampato su " + n + " skill.");
             }
             catch (Exception ex) { Log("   payload.json soft-fail: " + ex.Message); }
 
-            string ji = ContextPluginDir();
-            MirrorTree(payload, ji);
-            Log("2. pacchetto -> " + ji);
+            string contextDir = ContextPluginDir();
+            MirrorTree(payload, contextDir);
+            Log("2. pacchetto -> " + contextDir);
 
             // Skill anche in Libraries\skills (letto dal version-gate, ReadDepositedVersion).
             try
             {
-                string ls = Path.Combine(libs, "skills");
+                string libSkills = Path.Combine(libs, "skills");
                 // This copy of payload.json is the one ReadDepositedVersion reads; if this step
                 // fails the gate sees no version and redeposits on every start.
-                MirrorTree(Path.Combine(payload, "skills"), ls);
-                Log("1b. skill -> " + ls + " (updating-location /paths, ricevuta deposito)");
+                MirrorTree(Path.Combine(payload, "skills"), libSkills);
+                Log("1b. skill -> " + libSkills + " (updating-location /paths, ricevuta deposito)");
             }
             catch (Exception ex) { Log("1b. skill-in-libs SKIP (soft): " + ex.Message); }
             return payload;

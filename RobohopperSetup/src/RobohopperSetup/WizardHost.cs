@@ -245,7 +245,7 @@ namespace RobohopperSetup
                 string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                 string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 string roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                string[] notes = new[]
+                string[] known = new[]
                 {
                     Path.Combine(home, ".local", "bin", "claude.exe"),
                     Path.Combine(local, "Programs", "claude", "claude.exe"),
@@ -253,7 +253,7 @@ namespace RobohopperSetup
                 };
                 // Known install locations take precedence over PATH. Within each PATH folder, .exe
                 // is checked before .cmd.
-                foreach (string c in notes) { if (File.Exists(c)) return c; }
+                foreach (string c in known) { if (File.Exists(c)) return c; }
                 foreach (string dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
                 {
                     if (string.IsNullOrWhiteSpace(dir)) continue;
@@ -354,8 +354,6 @@ namespace RobohopperSetup
             }
             return path;
         }
-
-        public WizardHost() { }
 
         /// <summary>
         /// Wraps a raw window handle so it can be passed as the owner to Form.Show.
